@@ -67,3 +67,112 @@ public class LinkTests
 		}
 	}
 }
+
+public class LinkRuleTests
+{
+	[Fact]
+	public void ClientRetriesWhenTheServerGoesAway()
+	{
+		string url = LinkTests.Url();
+		Connection server = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		Connection client = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		int closed = 0;
+		client.Closed += ( s, e ) =>
+		{
+			if ( 0 != closed++ ) return;
+			e.Retry = true;
+			e.RetryCount = 3;
+			e.RetryTimeout = 500;
+		};
+		try
+		{
+			server.Open( true );
+			client.Open( true );
+			server.Close( true );
+			LinkTests.WaitFor( () => 1 == closed && ConnectionStatus.Opened == client.Status );
+			Assert.Equal( ConnectionType.Server, client.ConnectionType );
+		}
+		finally
+		{
+			client.Close( true );
+			server.Close( true );
+		}
+	}
+
+	[Fact]
+	public void WrongPasswordIsRefused()
+	{
+		string name = "localhost:Test" + Guid.NewGuid().ToString( "N" );
+		Connection server = TcpConnection.CreateInstance( "tcp://secret@" + name, Guid.NewGuid() );
+		Connection client = TcpConnection.CreateInstance( "tcp://other@" + name, Guid.NewGuid() );
+		string message = null;
+		bool opened = false;
+		client.Closed += ( s, e ) => message = e.Message;
+		client.Opened += ( s, e ) => opened = true;
+		try
+		{
+			server.Open( true );
+			client.Open( true );
+			Assert.Equal( "Invalid password.", message );
+			Assert.False( opened );
+			Assert.Equal( ConnectionStatus.Closed, client.Status );
+		}
+		finally
+		{
+			client.Close( true );
+			server.Close( true );
+		}
+	}
+
+	[Fact]
+	public void UrlFormsGiveThePortAndPassword()
+	{
+		string password;
+		System.Net.IPEndPoint named = TcpConnection.ParseUrl( "tcp://localhost:SomeName", out password );
+		Assert.Equal( "", password );
+		Assert.Equal( Connection.LocalHost, named.Address );
+		Assert.Equal( 0x8000 | ( Connection.HashString( "somename" ) & 0x7fff ), named.Port );
+		Assert.Equal( named.Port, TcpConnection.ParseUrl( "tcp://localhost: SOMENAME ", out password ).Port );
+		// A number outside 1..65535 is a name too.
+		Assert.True( TcpConnection.ParseUrl( "tcp://localhost:70000", out password ).Port >= 0x8000 );
+
+		System.Net.IPEndPoint numeric = TcpConnection.ParseUrl( "tcp://secret@127.0.0.1:4000", out password );
+		Assert.Equal( "secret", password );
+		Assert.Equal( 4000, numeric.Port );
+		Assert.Equal( "tcp://secret@127.0.0.1:4000", TcpConnection.NumericalizeUrl( "tcp://secret@localhost:4000" ) );
+		Assert.Throws<ArgumentException>( () => TcpConnection.ParseUrl( "http://localhost:80", out password ) );
+	}
+
+	[Fact]
+	public void GuidCollectionSetOperators()
+	{
+		Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();
+		GuidCollection ab = new GuidCollection( new Guid[] { a, b } );
+		GuidCollection bc = new GuidCollection( new Guid[] { b, c } );
+		Assert.Equal( new Guid[] { b }, ( ab & bc ).ToArray() );
+		Assert.Equal( new Guid[] { a, b, c }, ( ab | bc ).ToArray() );
+		Assert.Equal( new Guid[] { a }, ( ab - bc ).ToArray() );
+		Assert.Equal( new Guid[] { a, c }, ( ab ^ bc ).ToArray() );
+		// An empty right side of * leaves the left whole; otherwise it intersects.
+		Assert.Equal( new Guid[] { a, b }, ( ab * GuidCollection.Empty ).ToArray() );
+		Assert.Equal( new Guid[] { b }, ( ab * bc ).ToArray() );
+		Assert.Empty( ( null & ab ).ToArray() );
+	}
+
+	[Fact]
+	public void DisconnectedEventArgsRetryRules()
+	{
+		Assert.True( new DisconnectedEventArgs( "lost", null, false ).Retry );
+		DisconnectedEventArgs e = new DisconnectedEventArgs( "closed", null, true );
+		Assert.False( e.Retry );
+		e.Retry = true;
+		Assert.False( e.CanRetry );
+		e.RetryCount = 1;
+		e.RetryTimeout = System.Threading.Timeout.Infinite;
+		Assert.False( e.CanRetry );
+		e.RetryTimeout = 10;
+		Assert.True( e.CanRetry );
+		Assert.Throws<ArgumentOutOfRangeException>( () => e.RetryCount = -1 );
+		Assert.Throws<ArgumentOutOfRangeException>( () => e.RetryTimeout = -2 );
+	}
+}

@@ -277,13 +277,14 @@ namespace MeldaRel.GTNetworking
 					// Make sure that the type won't conflict with other bits.
 					len &= 0x0fffffff;
 
-					// Send length of data + message type. (Four bytes.)
-					this.socket.BeginSend( BitConverter.GetBytes( len | ( (int)type << 28 ) ), 0, 4, SocketFlags.None, this.sender, this.socket );
+					// Send length of data + message type. (Four bytes.) Sent at once, so that a
+					// message sent before the socket is closed still goes out.
+					this.socket.Send( BitConverter.GetBytes( len | ( (int)type << 28 ) ), 0, 4, SocketFlags.None );
 
 					// Send data. (Depends on length field.)
 					if ( len > 0 )
 					{
-						this.socket.BeginSend( data, ofs, len, SocketFlags.None, this.sender, this.socket );
+						this.socket.Send( data, ofs, len, SocketFlags.None );
 					}
 				}
 			}
