@@ -21,6 +21,7 @@ namespace MeldaRel.GTNetworking
 		private Hashtable entries = new Hashtable();
 		private ArrayList subscriptions = new ArrayList();
 		private ArrayList notifications = new ArrayList();
+		private object receiving = new object();
 		private ComAwareBinaryFormatter fmt = new ComAwareBinaryFormatter();
 		private Guid id = Guid.NewGuid();
 		private string url;
@@ -229,6 +230,13 @@ namespace MeldaRel.GTNetworking
 		}
 
 		private void connection_Received( object sender, ConnectionReceivedEventArgs e )
+		{
+			// A server hears each station on a thread of its own; their messages are handled
+			// one at a time, so that a value never gets a message while it is being removed.
+			lock ( this.receiving ) this.Receive( e );
+		}
+
+		private void Receive( ConnectionReceivedEventArgs e )
 		{
 			object[] msg = (object[]) this.fmt.Deserialize( e.Buffer, e.Offset, e.Count );
 			int kind = (int) msg[ 0 ];

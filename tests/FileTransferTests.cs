@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using MeldaRel.GTNetworking;
+using Xunit;
+
+public class FileTransferTests : IDisposable
+{
+	string url = LinkTests.Url();
+	string dir = Path.Combine( Path.GetTempPath(), "ft" + Guid.NewGuid().ToString( "N" ) );
+	SharedDictionary server, a, b;
+
+	public FileTransferTests()
+	{
+		Directory.CreateDirectory( dir );
+		server = DictionaryTests.Open( url );
+		a = DictionaryTests.Open( url );
+		b = DictionaryTests.Open( url );
+	}
+
+	public void Dispose()
+	{
+		b.Close();
+		a.Close();
+		server.Close();
+		Directory.Delete( dir, true );
+	}
+
+	byte[] MakeFile( string name, int length )
+	{
+		byte[] data = new byte[length];
+		new Random().NextBytes( data );
+		File.WriteAllBytes( Path.Combine( dir, name ), data );
+		return data;
+	}
+
+	// Client A uploads the file; returns B's copy once the server holds the whole file.
+	FileTransfer Upload( string name )
+	{
+		FileTransfer up = new FileTransfer( Path.Combine( dir, name ) );
+		a["/" + name] = up;
+		LinkTests.WaitFor( () => FileTransferStatus.Completed == up.Status && b.Contains( "/" + name ) );
+		LinkTests.WaitFor( () => FileTransferStatus.Completed == ( (FileTransfer) server["/" + name] ).Status );
+		return (FileTransfer) b["/" + name];
+	}
+
+	[Fact]
+	public void UploadThenDownload()
+	{
+		foreach ( int length in new int[] { 100000, 0 } )
+		{
+			string name = "f" + length + ".bin";
+			byte[] data = MakeFile( name, length );
+			FileTransfer down = Upload( name );
+			Assert.Equal( FileTransferDirection.Download, down.Direction );
+			string target = Path.Combine( dir, "copy-" + name );
+			int changes = 0;
+			down.StatusChanged += ( s, e ) => changes++;
+			down.SaveAs( target );
+			LinkTests.WaitFor( () => FileTransferStatus.Completed == down.Status );
+			Assert.Equal( data, File.ReadAllBytes( target ) );
+			Assert.True( changes > 0 );
+		}
+	}
+
+	[Fact]
+	public void PausedDownloadResumesAndCompletes()
+	{
+		byte[] data = MakeFile( "big.bin", 3000000 );
+		FileTransfer down = Upload( "big.bin" );
+		string target = Path.Combine( dir, "copy.bin" );
+		down.SaveAs( target );
+		down.Pause();
+		Assert.Equal( FileTransferStatus.Paused, down.Status );
+		System.Threading.Thread.Sleep( 300 );
+		Assert.True( down.BytesTransferred < data.Length );
+		down.Resume();
+		LinkTests.WaitFor( () => FileTransferStatus.Completed == down.Status );
+		Assert.Equal( data, File.ReadAllBytes( target ) );
+	}
+
+	[Fact]
+	public void DownloadFetchesOnlyTheBlocksThatDiffer()
+	{
+		byte[] data = MakeFile( "three.bin", 3 * 32768 );
+		FileTransfer down = Upload( "three.bin" );
+		byte[] partial = (byte[]) data.Clone();
+		partial[40000] ^= 1;
+		string target = Path.Combine( dir, "copy.bin" );
+		File.WriteAllBytes( target, partial );
+		int blocks = 0;
+		down.Progress += ( s, e ) => blocks++;
+		down.SaveAs( target );
+		LinkTests.WaitFor( () => FileTransferStatus.Completed == down.Status );
+		Assert.Equal( data, File.ReadAllBytes( target ) );
+		Assert.Equal( 1, blocks );
+	}
+
+	[Fact]
+	public void DownloadIsCancelledWhenItsEntryGoes()
+	{
+		MakeFile( "gone.bin", 200000 );
+		FileTransfer down = Upload( "gone.bin" );
+		down.SaveAs( Path.Combine( dir, "copy.bin" ) );
+		down.Pause();
+		a.Remove( "/gone.bin" );
+		LinkTests.WaitFor( () => ! b.Contains( "/gone.bin" ) && ! server.Contains( "/gone.bin" ) );
+		Assert.Equal( FileTransferStatus.Cancelled, down.Status );
+	}
+}
