@@ -106,4 +106,26 @@ public class FileTransferTests : IDisposable
 		LinkTests.WaitFor( () => ! b.Contains( "/gone.bin" ) && ! server.Contains( "/gone.bin" ) );
 		Assert.Equal( FileTransferStatus.Cancelled, down.Status );
 	}
+
+	[Fact]
+	public void ControlDeleteRemovesTheEntryEverywhere()
+	{
+		MakeFile( "del.bin", 10 );
+		Upload( "del.bin" );
+		FileTransferControl control = new FileTransferControl();
+		control.CreateControl();
+		control.Dictionary = b;
+		System.Windows.Forms.ListView list = (System.Windows.Forms.ListView) Field( control, "listView1" );
+		Assert.Equal( "del.bin", list.Items[0].Text );
+		list.Items[0].Selected = true;
+		( (System.Windows.Forms.MenuItem) Field( control, "deleteMenuItem" ) ).PerformClick();
+		LinkTests.WaitFor( () => ! server.Contains( "/del.bin" ) && ! a.Contains( "/del.bin" ) );
+		Assert.Empty( list.Items );
+		control.Dispose();
+	}
+
+	static object Field( object o, string name )
+	{
+		return o.GetType().GetField( name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance ).GetValue( o );
+	}
 }

@@ -55,6 +55,7 @@ namespace MeldaRel.GTNetworking {
 				this.lv.Items.Add( this.lvi );
 				this.ft = ft;
 				this.ft.Progress += new EventHandler( ft_Update );
+				this.ft.StatusChanged += new EventHandler( ft_Update );
 				// Paints the initial state at once; otherwise the item would stay blank until the
 				// first Progress event. The item must already exist, because ft_Update writes to
 				// it.
@@ -550,6 +551,14 @@ namespace MeldaRel.GTNetworking {
 		private void toolBar1_ButtonClick( object sender, System.Windows.Forms.ToolBarButtonClickEventArgs e ) {
 			if ( this.uploadToolBarButton == e.Button ) {
 				this.NewUpload();
+			} else if ( this.downloadToolBarButton == e.Button ) {
+				this.downloadMenuItem_Click( sender, e );
+			} else if ( this.pauseToolBarButton == e.Button ) {
+				this.pauseMenuItem_Click( sender, e );
+			} else if ( this.resumeToolBarButton == e.Button ) {
+				this.resumeMenuItem_Click( sender, e );
+			} else if ( this.deleteToolBarButton == e.Button ) {
+				this.deleteMenuItem_Click( sender, e );
 			}
 		}
 
@@ -557,16 +566,43 @@ namespace MeldaRel.GTNetworking {
 			this.NewUpload();
 		}
 
+		/// <summary>
+		/// Asks for a file name for each selected download; a QueryDownloadFileName handler may
+		/// replace fe.Path before the transfer saves to it.
+		/// </summary>
 		private void downloadMenuItem_Click( object sender, System.EventArgs e ) {
+			foreach ( ListViewItem lvi in this.listView1.SelectedItems ) {
+				FileTransfer ft = ( lvi.Tag as ListViewItemData ).FileTransfer;
+				if ( FileTransferDirection.Download != ft.Direction )
+					continue;
+				this.saveFileDialog1.FileName = ft.FileName;
+				if ( DialogResult.OK != this.saveFileDialog1.ShowDialog( this ) )
+					continue;
+				FileTransferControlEventArgs fe = new FileTransferControlEventArgs( ft, this.saveFileDialog1.FileName );
+				this.OnQueryDownloadFileName( fe );
+				ft.SaveAs( fe.Path );
+			}
 		}
 
 		private void pauseMenuItem_Click( object sender, System.EventArgs e ) {
+			foreach ( ListViewItem lvi in this.listView1.SelectedItems )
+				( lvi.Tag as ListViewItemData ).FileTransfer.Pause();
 		}
 
 		private void resumeMenuItem_Click( object sender, System.EventArgs e ) {
+			foreach ( ListViewItem lvi in this.listView1.SelectedItems )
+				( lvi.Tag as ListViewItemData ).FileTransfer.Resume();
 		}
 
+		/// <summary>
+		/// Removes the selected entries from the dictionary; the items go through subscr_Notified.
+		/// </summary>
 		private void deleteMenuItem_Click( object sender, System.EventArgs e ) {
+			ArrayList paths = new ArrayList();
+			foreach ( ListViewItem lvi in this.listView1.SelectedItems )
+				paths.Add( ( lvi.Tag as ListViewItemData ).Path );
+			foreach ( string path in paths )
+				this.subscr.Dictionary.Remove( path );
 		}
 	}
 }
