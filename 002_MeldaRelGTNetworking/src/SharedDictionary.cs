@@ -17,6 +17,7 @@ namespace MeldaRel.GTNetworking
 		private const int SET = 0;
 		private const int REMOVE = 1;
 		private const int STREAM = 2;
+		private const int SYNCED = 3;
 
 		private Hashtable entries = new Hashtable();
 		private ArrayList subscriptions = new ArrayList();
@@ -26,6 +27,7 @@ namespace MeldaRel.GTNetworking
 		private Guid id = Guid.NewGuid();
 		private string url;
 		private Connection connection;
+		private ManualResetEvent synced = new ManualResetEvent( false );
 
 		// How deep this thread is in calls into stored values; notifications wait for zero.
 		[ThreadStatic]
@@ -61,17 +63,20 @@ namespace MeldaRel.GTNetworking
 		}
 
 		/// <summary>
-		/// Opens the link at Url and returns once it is opened or has failed.
+		/// Opens the link at Url and returns once it is opened, with a client holding the
+		/// server's entries, or has failed.
 		/// </summary>
 		public void Open()
 		{
 			this.Close();
+			this.synced.Reset();
 			this.connection = TcpConnection.CreateInstance( this.url, this.id );
 			this.connection.Opened += new EventHandler( this.connection_Opened );
 			this.connection.Closed += new EventHandler<DisconnectedEventArgs>( this.connection_Closed );
 			this.connection.Received += new EventHandler<ConnectionReceivedEventArgs>( this.connection_Received );
 			this.connection.Connected += new EventHandler<SubconnectionEventArgs>( this.connection_Connected );
 			this.connection.Open( true );
+			if ( ConnectionType.Client == this.connection.ConnectionType ) Connection.WaitWithMessageLoop( this.synced );
 		}
 
 		public void Close()
@@ -207,16 +212,27 @@ namespace MeldaRel.GTNetworking
 			}
 		}
 
+		/// <summary>
+		/// A client is opened once the server's entries have come (SYNCED), so that they do not
+		/// overwrite what it sets from then on.
+		/// </summary>
 		private void connection_Opened( object sender, EventArgs e )
+		{
+			if ( ConnectionType.Server == this.connection.ConnectionType ) this.Synced( e );
+		}
+
+		private void Synced( EventArgs e )
 		{
 			foreach ( DictionaryEntry entry in this.Entries() ) this.SetSource( entry.Value, (string) entry.Key );
 			if ( null != this.Opened ) this.Opened( this, e );
+			this.synced.Set();
 		}
 
 		private void connection_Closed( object sender, DisconnectedEventArgs e )
 		{
 			foreach ( DictionaryEntry entry in this.Entries() ) this.SetSource( entry.Value, null );
 			if ( null != this.Closed ) this.Closed( this, e );
+			this.synced.Set();
 		}
 
 		/// <summary>
@@ -227,6 +243,7 @@ namespace MeldaRel.GTNetworking
 			if ( ConnectionType.Server != this.connection.ConnectionType ) return;
 			GuidCollection station = new GuidCollection( e.Subconnection );
 			foreach ( DictionaryEntry entry in this.Entries() ) this.Send( SET, (string) entry.Key, entry.Value, null, station );
+			this.Send( SYNCED, null, null, null, station );
 		}
 
 		private void connection_Received( object sender, ConnectionReceivedEventArgs e )
@@ -242,6 +259,11 @@ namespace MeldaRel.GTNetworking
 			int kind = (int) msg[ 0 ];
 			string path = (string) msg[ 1 ];
 			object value = ( null == msg[ 2 ] ) ? null : ( (SerializedObject) msg[ 2 ] ).GetObject( this.fmt );
+			if ( SYNCED == kind )
+			{
+				this.Synced( EventArgs.Empty );
+				return;
+			}
 			if ( STREAM == kind )
 			{
 				IDictionaryStreamingDestination d;

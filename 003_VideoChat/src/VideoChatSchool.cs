@@ -169,7 +169,7 @@ namespace VideoChat
 			*/
 			if(twoWayTransmitting) return;
 			if(!cameraCapturing) return;
-			if(SD.Status == ConnectionStatus.Open){
+			if(SD.Status == ConnectionStatus.Opened){
 				if(SD.ConnectionType==ConnectionType.ClientServer){
 					//client has to update its video. only the server can change the number
 					//of transmitted picturebox frames by sending something to the dictionary.
@@ -280,8 +280,8 @@ namespace VideoChat
 			cameraCapturingSubscription.Notified += new SubscriptionEventHandler(cameraCapturingSubscription_Notified);
 			cameraCapturingSubscription.EndInit();
 
-			if(cameraCapturing)SD["ServerCameraCapturing"] = true;
-			else SD["ServerCameraCapturing"] = false;
+			if(cameraCapturing)SD["/ServerCameraCapturing"] = true;
+			else SD["/ServerCameraCapturing"] = false;
 			
 			// Both presence flags start false, so checkPresence reads a value even before the
 			// other end has written.
@@ -423,7 +423,7 @@ namespace VideoChat
 		private void Form1_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e) {
 			wc.Stop();
 			setRecordingStateLights("none");
-			if(SD.Status == ConnectionStatus.Open){
+			if(SD.Status == ConnectionStatus.Opened){
 				SD.Close();
 			}
 		}
@@ -471,7 +471,7 @@ namespace VideoChat
 		}
 
 		private void interfaceKit1_SensorChange(object sender, MeldaRel.SharedPhidgets.IndexSensorChangeEventArgs e){
-			if(SD.Status != ConnectionStatus.Open) return;
+			if(SD.Status != ConnectionStatus.Opened) return;
 
 			// Pressure above the threshold means nobody is there: 100 or more sets Not Here and
 			// below 100 sets Here. Setting Checked raises presenceRadioGroup_CheckedChanged, which
@@ -592,7 +592,7 @@ namespace VideoChat
 					// missing, which aborts the rest of this method.
 					System.Drawing.Image im = System.Drawing.Image.FromFile("stopped.jpg");
 					RecievedImageToControl(actualDisplay,im);
-					if(SD.Status == ConnectionStatus.Open){
+					if(SD.Status == ConnectionStatus.Opened){
 						if(SD.ConnectionType==ConnectionType.ClientServer){
 							// Publishes the placeholder frame so the other end shows the stopped
 							// image instead of the last live frame.
@@ -619,8 +619,8 @@ namespace VideoChat
 					break;
 			}
 
-			if(cameraCapturing)SD["ServerCameraCapturing"] = true;
-			else SD["ServerCameraCapturing"] = false;
+			if(cameraCapturing)SD["/ServerCameraCapturing"] = true;
+			else SD["/ServerCameraCapturing"] = false;
 
 			checkPresence();
 
