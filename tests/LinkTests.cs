@@ -13,9 +13,9 @@ public class LinkTests
 		return "tcp://" + ( null == password ? "" : password + "@" ) + "localhost:Test" + Guid.NewGuid().ToString( "N" );
 	}
 
-	internal static void WaitFor( Func<bool> condition )
+	internal static void WaitFor( Func<bool> condition, int seconds = 10 )
 	{
-		for ( int i = 0; i < 200 && ! condition(); i++ ) Thread.Sleep( 50 );
+		for ( int i = 0; i < seconds * 20 && ! condition(); i++ ) Thread.Sleep( 50 );
 		Assert.True( condition() );
 	}
 
@@ -81,15 +81,17 @@ public class LinkRuleTests
 		{
 			if ( 0 != closed++ ) return;
 			e.Retry = true;
-			e.RetryCount = 3;
-			e.RetryTimeout = 500;
+			// Until the closed server's connections have left TIME_WAIT (up to a minute here),
+			// Linux lets no new listener have its port.
+			e.RetryCount = 300;
+			e.RetryTimeout = 250;
 		};
 		try
 		{
 			server.Open( true );
 			client.Open( true );
 			server.Close( true );
-			LinkTests.WaitFor( () => 1 == closed && ConnectionStatus.Opened == client.Status );
+			LinkTests.WaitFor( () => 1 == closed && ConnectionStatus.Opened == client.Status, 75 );
 			Assert.Equal( ConnectionType.Server, client.ConnectionType );
 		}
 		finally

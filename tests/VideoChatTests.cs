@@ -199,12 +199,17 @@ public class VideoChatTests : IDisposable
 			home["/ClientIsHere"] = otherHere;
 			LinkTests.WaitFor( () => light == (Color) OnUi( () => label.ForeColor ) && twoWay == Field<bool>( "twoWayTransmitting" ) );
 		};
-		check( false, false, true, false, Color.Goldenrod, false );
+		// Each case follows a solid one, so that the wait sees it decided.
+		check( true, true, true, false, Color.Red, true );
 		check( true, false, true, false, Color.Goldenrod, false );
-		Assert.Equal( true, home["/WaitingOnHome"] );
+		LinkTests.WaitFor( () => true.Equals( home["/WaitingOnHome"] ) );
+		check( true, true, true, false, Color.Red, true );
 		check( false, true, true, false, Color.Goldenrod, false );
 		check( true, true, true, false, Color.Red, true );
+		check( false, false, true, false, Color.Goldenrod, false );
+		check( true, true, true, false, Color.Red, true );
 		check( true, true, false, false, Color.Goldenrod, false );
+		check( true, true, true, false, Color.Red, true );
 		Click( "stopButton" );
 		check( true, true, true, false, Color.LightGray, false );
 		check( true, true, true, true, Color.Red, true );

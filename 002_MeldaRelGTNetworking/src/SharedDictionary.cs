@@ -133,7 +133,8 @@ namespace MeldaRel.GTNetworking
 			if ( previous != value )
 			{
 				this.SetSource( previous, null );
-				if ( ConnectionStatus.Opened == this.Status ) this.SetSource( value, path );
+				// Until a client is synced, Synced hands the sources out.
+				if ( ConnectionStatus.Opened == this.Status && this.synced.WaitOne( 0 ) ) this.SetSource( value, path );
 			}
 			this.Notify( new SubscriptionEventArgs( path, value, previous,
 				remove ? SubscriptionNotification.Remove : existed ? SubscriptionNotification.Change : SubscriptionNotification.Add ) );
