@@ -118,9 +118,11 @@ public class VideoChatTests : IDisposable
 		home["/ClientCameraCapturing"] = true;
 		home["/ClientIsHere"] = true;
 		LinkTests.WaitFor( () => Field<bool>( "twoWayTransmitting" ) );
+		// Five frames well within one awareness interval (3 s).
 		int frames = Count( "/ServerImage=JPEG" );
-		Thread.Sleep( 1000 );
-		Assert.True( Count( "/ServerImage=JPEG" ) - frames >= 3 );
+		DateTime start = DateTime.Now;
+		LinkTests.WaitFor( () => Count( "/ServerImage=JPEG" ) >= frames + 5 );
+		Assert.True( DateTime.Now - start < TimeSpan.FromSeconds( 2.5 ) );
 
 		Bitmap orange = new Bitmap( 32, 32 );
 		using ( Graphics g = Graphics.FromImage( orange ) ) g.Clear( Color.Orange );
@@ -191,13 +193,16 @@ public class VideoChatTests : IDisposable
 	{
 		Start();
 		Label label = Field<Label>( "recordingLabel" );
+		SharedDictionary sd = Field<SharedDictionary>( "SD" );
 		Action<bool, bool, bool, bool, Color, bool> check = ( here, otherHere, otherCapturing, play, light, twoWay ) =>
 		{
 			OnUi( () => Field<RadioButton>( here ? "hereRadiobutton" : "notHereRadiobutton" ).Checked = true );
 			if ( play ) Click( "playButton" );
 			home["/ClientCameraCapturing"] = otherCapturing;
 			home["/ClientIsHere"] = otherHere;
-			LinkTests.WaitFor( () => light == (Color) OnUi( () => label.ForeColor ) && twoWay == Field<bool>( "twoWayTransmitting" ) );
+			// Once the school holds the values, the last notification decides as they do.
+			LinkTests.WaitFor( () => otherHere.Equals( sd["/ClientIsHere"] ) && otherCapturing.Equals( sd["/ClientCameraCapturing"] )
+				&& light == (Color) OnUi( () => label.ForeColor ) && twoWay == Field<bool>( "twoWayTransmitting" ) );
 		};
 		// Each case follows a solid one, so that the wait sees it decided.
 		check( true, true, true, false, Color.Red, true );

@@ -966,6 +966,8 @@ namespace MeldaRel.GTNetworking
 			ICryptoTransform t;
 			lock( this.SyncRoot )
 			{
+				// A downlink that closed after the server chose it has no key left.
+				if ( null == this.desout ) return;
 			    t = this.desout.CreateEncryptor();
 			    try
 			    {
