@@ -29,14 +29,15 @@ namespace EasyImages
 
 		public event ReceivedFrameEventHandler ReceivedFrame;
 
-		private string name;
 		private Timer timer;
 		private Bitmap frame;
 		private int count;
 
+		/// <summary>
+		/// The name picks a camera; there is only the one that draws its own frames.
+		/// </summary>
 		public CameraClient( string name )
 		{
-			this.name = name;
 		}
 
 		public void Start()
@@ -65,7 +66,8 @@ namespace EasyImages
 			if ( null != this.ReceivedFrame ) this.ReceivedFrame( this, new CameraEventArgs( this.frame ) );
 		}
 
-		// A colour that drifts, with a bar that sweeps across and the camera's name and time.
+		// A colour that drifts, with a bar that sweeps across. No text: libgdiplus draws text on
+		// one thread at a time only, and frames are made off the UI thread.
 		private Bitmap MakeFrame()
 		{
 			int n = Interlocked.Increment( ref this.count );
@@ -74,7 +76,6 @@ namespace EasyImages
 			{
 				g.Clear( Color.FromArgb( 255, ( n * 5 ) % 256, 128, 255 - ( n * 3 ) % 256 ) );
 				g.FillRectangle( Brushes.White, ( n * 8 ) % 320, 0, 16, 240 );
-				g.DrawString( this.name + " " + DateTime.Now.ToString( "HH:mm:ss.f" ), SystemFonts.DefaultFont, Brushes.Black, 4, 4 );
 			}
 			return b;
 		}

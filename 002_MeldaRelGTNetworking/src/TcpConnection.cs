@@ -587,12 +587,14 @@ namespace MeldaRel.GTNetworking
 									}
 									else
 									{
-										lock( this.server.zombies.SyncRoot )
-										{
-											this.server.zombies.Remove( this );
-										}
+										// Moves from zombies to downlinks under the server's lock, which
+										// Close holds while it closes both, so that none is left open.
 										lock ( this.server.SyncRoot )
 										{
+											lock( this.server.zombies.SyncRoot )
+											{
+												this.server.zombies.Remove( this );
+											}
 											if ( ConnectionStatus.Opened == this.server.Status )
 											{
 												lock ( this.server.downlinks.SyncRoot )
