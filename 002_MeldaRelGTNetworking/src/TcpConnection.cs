@@ -150,7 +150,6 @@ namespace MeldaRel.GTNetworking
 			this.acceptor = new AsyncCallback( this.socket_Accept );
 			this.connector = new AsyncCallback( this.socket_Connect );
 			this.receiver = new AsyncCallback( this.socket_Receive );
-			this.sender = new AsyncCallback( this.socket_Send );
 
 			this.zombies = new ArrayList();
 		    this.downlinks = new ArrayList();
@@ -293,18 +292,6 @@ namespace MeldaRel.GTNetworking
 				this.HandleError( "A network transmission error occured.", ex );
 			}
 		}
-
-        private void socket_Send( IAsyncResult ar )
-        {
-            try
-            {
-                ( ar.AsyncState as Socket ).EndSend(ar);
-            }
-            catch (Exception)
-            {
-                // Don't care about the results.
-            }
-        }
 
         private void retryTimer_Elapsed( object state )
         {
@@ -1263,7 +1250,6 @@ namespace MeldaRel.GTNetworking
 		private AsyncCallback acceptor;
 		private AsyncCallback receiver;
 		private AsyncCallback connector;
-		private AsyncCallback sender;
 		private Timer retryTimer;
 		private int retryCount;
 		private int retryInterval;
