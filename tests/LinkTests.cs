@@ -102,6 +102,84 @@ public class LinkRuleTests
 	}
 
 	[Fact]
+	public void KeyChangesUnderTrafficKeepEveryMessage()
+	{
+		string url = LinkTests.Url();
+		Connection server = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		Connection client = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		Connection[] senders = { client, server };
+		int[] sent = new int[ 2 ], received = new int[ 2 ];
+		bool intact = true, connected = false, done = false;
+		Action<int, ConnectionReceivedEventArgs> check = ( side, e ) =>
+		{
+			for ( int i = 0; i < 16; i++ )
+			{
+				if ( 64 != e.Count || received[ side ] != BitConverter.ToInt32( e.Buffer, e.Offset + 4 * i ) ) intact = false;
+			}
+			received[ side ]++;
+		};
+		server.Connected += ( s, e ) => connected = true;
+		server.Received += ( s, e ) => check( 0, e );
+		client.Received += ( s, e ) => check( 1, e );
+		System.Reflection.BindingFlags own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+		System.Reflection.MethodInfo newKey = typeof( TcpConnection ).GetMethod( "SendNewDESKey", own );
+		System.Reflection.FieldInfo desin = typeof( TcpConnection ).GetField( "desin", own );
+		Thread[] threads = new Thread[ 2 ];
+		try
+		{
+			server.Open( true );
+			client.Open( true );
+			LinkTests.WaitFor( () => connected );
+			object downlink = ( (ArrayList)typeof( TcpConnection ).GetField( "downlinks", own ).GetValue( server ) )[ 0 ];
+			for ( int side = 0; side < 2; side++ )
+			{
+				int n = side;
+				threads[ n ] = new Thread( () =>
+				{
+					while ( ! done )
+					{
+						// At most 100 messages on their way.
+						if ( sent[ n ] - received[ n ] > 100 )
+						{
+							Thread.Sleep( 1 );
+							continue;
+						}
+						byte[] message = new byte[ 64 ];
+						for ( int i = 0; i < 16; i++ ) BitConverter.GetBytes( sent[ n ] ).CopyTo( message, 4 * i );
+						senders[ n ].Send( message, 0, message.Length, true, null, null );
+						sent[ n ]++;
+					}
+				} );
+				threads[ n ].Start();
+			}
+			// The keys of the handshake are in use once a message has come each way.
+			LinkTests.WaitFor( () => received[ 0 ] > 0 && received[ 1 ] > 0 );
+			// Both ends change keys, as their timers would, while both send; each change is
+			// acknowledged before the next.
+			for ( int change = 0; change < 10; change++ )
+			{
+				object clientKey = desin.GetValue( client ), downlinkKey = desin.GetValue( downlink );
+				newKey.Invoke( client, new object[] { null } );
+				newKey.Invoke( downlink, new object[] { null } );
+				LinkTests.WaitFor( () => clientKey != desin.GetValue( client ) && downlinkKey != desin.GetValue( downlink ) );
+				Thread.Sleep( 100 );
+			}
+			done = true;
+			foreach ( Thread thread in threads ) thread.Join();
+			LinkTests.WaitFor( () => received[ 0 ] == sent[ 0 ] && received[ 1 ] == sent[ 1 ], 30 );
+			Assert.True( intact );
+			Assert.Equal( ConnectionStatus.Opened, client.Status );
+			Assert.Equal( ConnectionStatus.Opened, server.Status );
+		}
+		finally
+		{
+			done = true;
+			client.Close( true );
+			server.Close( true );
+		}
+	}
+
+	[Fact]
 	public void WrongPasswordIsRefused()
 	{
 		string name = "localhost:Test" + Guid.NewGuid().ToString( "N" );
@@ -151,6 +229,7 @@ public class LinkRuleTests
 		Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();
 		GuidCollection ab = new GuidCollection( new Guid[] { a, b } );
 		GuidCollection bc = new GuidCollection( new Guid[] { b, c } );
+		Assert.NotNull( ab.SyncRoot );
 		Assert.Equal( new Guid[] { b }, ( ab & bc ).ToArray() );
 		Assert.Equal( new Guid[] { a, b, c }, ( ab | bc ).ToArray() );
 		Assert.Equal( new Guid[] { a }, ( ab - bc ).ToArray() );

@@ -50,6 +50,7 @@ public class GuidCollection : IList, ICloneable {
 		count = collection.Count;
 		items = new Guid[count];
 		collection.CopyTo(items, 0);
+		syncroot = new object();
 		isreadonly = false;
 		wrapped = null;
 	}

@@ -548,14 +548,24 @@ namespace MeldaRel.GTNetworking
 									this.HandleError( "Protocol violation.", new ProtocolViolationException( "Symmetric key exchange attempted before asymmetric key exchange complete." ) );
 									return;
 								}
-								this.desout.Key = this.rsain.Decrypt( inbuf, false );
-
 								firstKey = ! this.gotsymkey;
 								this.gotsymkey = true;
-                                {
-								byte[] ack = new byte[] { 0 };
-								this.Send( ack, 0, 1, WireProtocolMessageType.SymKeyXchgAck );
-                                }
+								byte[] key = this.rsain.Decrypt( inbuf, false );
+								// The key changes and is acknowledged under the lock that each send holds, so
+								// that no message under the old key follows the acknowledgement. Later keys
+								// change on a thread of their own, so that this thread goes on reading while
+								// a send waits for the other end to read.
+								WaitCallback change = delegate
+								{
+									lock ( this.SyncRoot )
+									{
+										if ( null == this.desout ) return;
+										this.desout.Key = key;
+										byte[] ack = new byte[] { 0 };
+										this.Send( ack, 0, 1, WireProtocolMessageType.SymKeyXchgAck );
+									}
+								};
+								if ( firstKey ) change( null ); else ThreadPool.QueueUserWorkItem( change );
 
 								if ( firstKey )
 								{
@@ -968,8 +978,9 @@ namespace MeldaRel.GTNetworking
 			    {
 			        if (t != null) t.Dispose();
 			    }
+				// Written under the same hold, so that no message under an old key follows a key change.
+				this.Send( buf, ofs, len, encrypted ? WireProtocolMessageType.Encrypted : WireProtocolMessageType.Unencrypted );
 			}
-			this.Send( buf, ofs, len, encrypted ? WireProtocolMessageType.Encrypted : WireProtocolMessageType.Unencrypted );
 		}
 
 		public override void Close(bool wait)
