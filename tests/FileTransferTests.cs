@@ -1,8 +1,11 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using MeldaRel.GTNetworking;
 using Xunit;
 
+[Collection( "Windows Forms" )]
 public class FileTransferTests : IDisposable
 {
 	string url = LinkTests.Url();
@@ -122,6 +125,43 @@ public class FileTransferTests : IDisposable
 		LinkTests.WaitFor( () => ! server.Contains( "/del.bin" ) && ! a.Contains( "/del.bin" ) );
 		Assert.Empty( list.Items );
 		control.Dispose();
+	}
+
+	[Fact]
+	public void ControlListChangesOnlyOnItsOwnThread()
+	{
+		MakeFile( "ui.bin", 3 * 32768 );
+		bool check = Control.CheckForIllegalCrossThreadCalls;
+		// Under this Mono throws where a control's handle is used off the control's thread.
+		Control.CheckForIllegalCrossThreadCalls = true;
+		Form form = null;
+		ListView list = null;
+		ManualResetEvent shown = new ManualResetEvent( false );
+		Thread ui = new Thread( () =>
+		{
+			form = new Form();
+			FileTransferControl control = new FileTransferControl();
+			form.Controls.Add( control );
+			control.Dictionary = server;
+			list = (ListView) Field( control, "listView1" );
+			form.Shown += ( s, e ) => shown.Set();
+			Application.Run( form );
+		} );
+		ui.SetApartmentState( ApartmentState.STA );
+		ui.Start();
+		try
+		{
+			Assert.True( shown.WaitOne( 20000 ) );
+			Upload( "ui.bin" );
+			Func<object> text = () => 1 == list.Items.Count ? list.Items[0].Text : null;
+			LinkTests.WaitFor( () => "ui.bin (downloaded)".Equals( form.Invoke( text ) ) );
+		}
+		finally
+		{
+			Control.CheckForIllegalCrossThreadCalls = check;
+			if ( null != form ) form.Invoke( (Action) form.Close );
+			ui.Join( 10000 );
+		}
 	}
 
 	static object Field( object o, string name )

@@ -11,6 +11,7 @@ using Xunit;
 
 // The school station as Program starts it, on a UI thread of its own, with the home end as a
 // second station at the same URL.
+[Collection( "Windows Forms" )]
 public class VideoChatTests : IDisposable
 {
 	const string Url = "tcp://localhost:TwinnedMediaSpace";

@@ -73,6 +73,12 @@ namespace MeldaRel.GTNetworking {
 			/// afresh, since a transfer can move between any of these states.
 			/// </summary>
 			private void ft_Update( object sender, EventArgs e ) {
+				// A transfer reports on the thread that received its data; the item is changed
+				// on the list's own thread.
+				if ( lv.InvokeRequired ) {
+					lv.BeginInvoke( new EventHandler( ft_Update ), new object[] { sender, e } );
+					return;
+				}
 				switch ( ft.Status ) {
 					case FileTransferStatus.Cancelled:
 						lvi.ForeColor = System.Drawing.Color.Red;
@@ -199,6 +205,7 @@ namespace MeldaRel.GTNetworking {
 			this.toolBar1.Size = new System.Drawing.Size(216, 50);
 			this.toolBar1.TabIndex = 0;
 			this.toolBar1.TextAlign = System.Windows.Forms.ToolBarTextAlign.Right;
+			this.toolBar1.AllowDrop = true;
 			this.toolBar1.Resize += new EventHandler( this.toolBar1_Resize );
 			this.toolBar1.DragEnter += new System.Windows.Forms.DragEventHandler(this.FileTransferControl_DragEnter);
 			this.toolBar1.ButtonClick += new System.Windows.Forms.ToolBarButtonClickEventHandler(this.toolBar1_ButtonClick);
@@ -326,6 +333,7 @@ namespace MeldaRel.GTNetworking {
 			this.listView1.Size = new System.Drawing.Size(216, 454);
 			this.listView1.TabIndex = 1;
 			this.listView1.View = System.Windows.Forms.View.Details;
+			this.listView1.AllowDrop = true;
 			this.listView1.DragDrop += new System.Windows.Forms.DragEventHandler(this.FileTransferControl_DragDrop);
 			this.listView1.DragEnter += new System.Windows.Forms.DragEventHandler(this.FileTransferControl_DragEnter);
 			this.listView1.Resize += new System.EventHandler(this.listView1_Resize);
@@ -344,6 +352,7 @@ namespace MeldaRel.GTNetworking {
 			this.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
 			this.Name = "FileTransferControl";
 			this.Size = new System.Drawing.Size(216, 504);
+			this.AllowDrop = true;
 			this.DragEnter += new System.Windows.Forms.DragEventHandler(this.FileTransferControl_DragEnter);
 			this.DragDrop += new System.Windows.Forms.DragEventHandler(this.FileTransferControl_DragDrop);
 			this.ResumeLayout(false);
@@ -469,6 +478,11 @@ namespace MeldaRel.GTNetworking {
 		/// Progress handler.
 		/// </summary>
 		private void subscr_Notified( object sender, SubscriptionEventArgs e ) {
+			// Notifications arrive on the thread that received them from the link.
+			if ( this.InvokeRequired ) {
+				this.BeginInvoke( new SubscriptionEventHandler( subscr_Notified ), new object[] { sender, e } );
+				return;
+			}
 			FileTransfer value = e.Value as FileTransfer;
 			FileTransfer previousValue = e.PreviousValue as FileTransfer;
 			if ( null != value || null != previousValue ) {
