@@ -162,6 +162,8 @@ public class LinkRuleTests
 				newKey.Invoke( client, new object[] { null } );
 				newKey.Invoke( downlink, new object[] { null } );
 				LinkTests.WaitFor( () => clientKey != desin.GetValue( client ) && downlinkKey != desin.GetValue( downlink ) );
+				// After the swap the receive thread still renews the spare key; a timer never
+				// fires that soon.
 				Thread.Sleep( 100 );
 			}
 			done = true;
