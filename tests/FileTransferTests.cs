@@ -128,6 +128,27 @@ public class FileTransferTests : IDisposable
 	}
 
 	[Fact]
+	public void ControlPauseAndResumeButtonsFollowTheAction()
+	{
+		MakeFile( "pr.bin", 3000000 );
+		FileTransfer down = Upload( "pr.bin" );
+		FileTransferControl control = new FileTransferControl();
+		control.CreateControl();
+		control.Dictionary = b;
+		ListView list = (ListView) Field( control, "listView1" );
+		down.SaveAs( Path.Combine( dir, "copy.bin" ) );
+		list.Items[0].Selected = true;
+		MenuItem pause = (MenuItem) Field( control, "pauseMenuItem" ), resume = (MenuItem) Field( control, "resumeMenuItem" );
+		pause.PerformClick();
+		Assert.True( resume.Enabled );
+		resume.PerformClick();
+		Assert.True( pause.Enabled );
+		// Set once the control has heard the last status, so that nothing reaches it disposed.
+		Assert.True( down.StatusWaitHandle.WaitOne( 30000 ) );
+		control.Dispose();
+	}
+
+	[Fact]
 	public void ControlListChangesOnlyOnItsOwnThread()
 	{
 		MakeFile( "ui.bin", 3 * 32768 );

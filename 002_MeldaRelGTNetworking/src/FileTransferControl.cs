@@ -587,7 +587,7 @@ namespace MeldaRel.GTNetworking {
 		private void downloadMenuItem_Click( object sender, System.EventArgs e ) {
 			foreach ( ListViewItem lvi in this.listView1.SelectedItems ) {
 				FileTransfer ft = ( lvi.Tag as ListViewItemData ).FileTransfer;
-				if ( FileTransferDirection.Download != ft.Direction )
+				if ( FileTransferDirection.Download != ft.Direction || FileTransferStatus.Cancelled == ft.Status )
 					continue;
 				this.saveFileDialog1.FileName = ft.FileName;
 				if ( DialogResult.OK != this.saveFileDialog1.ShowDialog( this ) )
@@ -596,16 +596,19 @@ namespace MeldaRel.GTNetworking {
 				this.OnQueryDownloadFileName( fe );
 				ft.SaveAs( fe.Path );
 			}
+			this.listView1_SelectedIndexChanged( this.listView1, EventArgs.Empty );
 		}
 
 		private void pauseMenuItem_Click( object sender, System.EventArgs e ) {
 			foreach ( ListViewItem lvi in this.listView1.SelectedItems )
 				( lvi.Tag as ListViewItemData ).FileTransfer.Pause();
+			this.listView1_SelectedIndexChanged( this.listView1, EventArgs.Empty );
 		}
 
 		private void resumeMenuItem_Click( object sender, System.EventArgs e ) {
 			foreach ( ListViewItem lvi in this.listView1.SelectedItems )
 				( lvi.Tag as ListViewItemData ).FileTransfer.Resume();
+			this.listView1_SelectedIndexChanged( this.listView1, EventArgs.Empty );
 		}
 
 		/// <summary>
