@@ -107,7 +107,8 @@ public class FileTransferTests : IDisposable
 		down.Pause();
 		a.Remove( "/gone.bin" );
 		LinkTests.WaitFor( () => ! b.Contains( "/gone.bin" ) && ! server.Contains( "/gone.bin" ) );
-		Assert.Equal( FileTransferStatus.Cancelled, down.Status );
+		// The entry leaves the dictionary before its copy is told that its source is gone.
+		LinkTests.WaitFor( () => FileTransferStatus.Cancelled == down.Status );
 	}
 
 	[Fact]
