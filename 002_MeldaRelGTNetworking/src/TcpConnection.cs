@@ -1010,9 +1010,12 @@ namespace MeldaRel.GTNetworking
                     {
 						this.HandleError( "The downlink client is being forced to close.", null );
                     }
-                    else if (null != this.socket)
+                    else
 					{
-						this.socket.Shutdown( SocketShutdown.Send );
+						// The receive thread may close the socket meanwhile (HandleError): then the close is under way.
+						Socket socket = this.socket;
+						try { if ( null != socket ) socket.Shutdown( SocketShutdown.Send ); }
+						catch ( ObjectDisposedException ) { }
 					}
                 }
                 else
