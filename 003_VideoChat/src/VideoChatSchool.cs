@@ -362,6 +362,8 @@ namespace VideoChat
 		/// to bool need both keys to hold a value, which SD_Opened seeds with false.
 		/// </summary>
 		private void checkPresence(){
+			// The presence notifications arrive on the link's threads, and the lights are controls.
+			if(InvokeRequired){ BeginInvoke(new MethodInvoker(checkPresence)); return; }
 			bool otherPresent = false;
 
 			if(SD.ConnectionType.Equals(ConnectionType.ClientServer)){
