@@ -5,6 +5,10 @@ using System.Threading;
 using MeldaRel.GTNetworking;
 using Xunit;
 
+// One test at a time: the first window of the run was seen to fail to open its X display
+// while other tests ran beside it.
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
 public class LinkTests
 {
 	// A name of its own for each test, so that no two tests share a port.
