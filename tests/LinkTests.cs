@@ -11,10 +11,14 @@ using Xunit;
 
 public class LinkTests
 {
-	// A name of its own for each test, so that no two tests share a port.
+	// A port of its own for each test, below the ports that Linux gives outgoing connections
+	// (32768 and up), where every named port lies: there a port can be taken by one, or a client
+	// that finds no server can connect to itself.
+	static int port = 20000 + new Random().Next( 10000 );
+
 	internal static string Url( string password = null )
 	{
-		return "tcp://" + ( null == password ? "" : password + "@" ) + "localhost:Test" + Guid.NewGuid().ToString( "N" );
+		return "tcp://" + ( null == password ? "" : password + "@" ) + "localhost:" + Interlocked.Increment( ref port );
 	}
 
 	internal static void WaitFor( Func<bool> condition, int seconds = 10 )
