@@ -143,6 +143,8 @@ public class VideoChatTests : IDisposable
 		RFID rfid = Field<RFID>( "rfid1" );
 		Assert.False( (bool) OnUi( () => Field<RadioButton>( "hereRadiobutton" ).Enabled ) );
 		home["/TwinMediaRFIDS/t1"] = "Ann";
+		// The tag is looked up in the school's copy, which the school's receive thread fills.
+		LinkTests.WaitFor( () => Field<SharedDictionary>( "SD" ).Contains( "/TwinMediaRFIDS/t1" ) );
 
 		OnUi( () => kit.RaiseSensorChange( 0, 50 ) );
 		WaitHeard( "/ServerIsHere=True" );
