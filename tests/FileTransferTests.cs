@@ -71,9 +71,12 @@ public class FileTransferTests : IDisposable
 		byte[] data = MakeFile( "big.bin", 3000000 );
 		FileTransfer down = Upload( "big.bin" );
 		string target = Path.Combine( dir, "copy.bin" );
+		// Paused once the first block has come: the source's answer to SaveAs sets Transferring.
+		EventHandler pause = null;
+		pause = ( s, e ) => { down.Progress -= pause; down.Pause(); };
+		down.Progress += pause;
 		down.SaveAs( target );
-		down.Pause();
-		Assert.Equal( FileTransferStatus.Paused, down.Status );
+		LinkTests.WaitFor( () => FileTransferStatus.Paused == down.Status );
 		System.Threading.Thread.Sleep( 300 );
 		Assert.True( down.BytesTransferred < data.Length );
 		down.Resume();
