@@ -5,8 +5,8 @@ using System.Threading;
 using MeldaRel.GTNetworking;
 using Xunit;
 
-// One test at a time: the first window of the run was seen to fail to open its X display
-// while other tests ran beside it.
+// One test at a time, so that no link test's threads run beside a form that another test starts
+// or closes.
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
 public class LinkTests
