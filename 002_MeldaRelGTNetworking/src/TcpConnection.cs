@@ -718,6 +718,12 @@ namespace MeldaRel.GTNetworking
 									return;
 								}
 
+								if ( PASSWORD_CHALLENGE_LENGTH > this.msglen )
+								{
+									this.HandleError( "Protocol violation.", new ProtocolViolationException ("Version string shorter than its id.") );
+									return;
+								}
+
 								buf = new byte[ PASSWORD_CHALLENGE_LENGTH ];
                                 Array.Copy( inbuf, 0, buf, 0, PASSWORD_CHALLENGE_LENGTH );
 								this.remoteId = new Guid( buf );
