@@ -522,6 +522,11 @@ namespace MeldaRel.GTNetworking
 										    this.OnReceived( new ConnectionReceivedEventArgs( this.remoteId, unpacked, 0, unpacked.Length, true ) );
 									    }
 								    }
+								    catch ( CryptographicException ex3 )
+								    {
+									    this.HandleError( "A message could not be decrypted.", ex3 );
+									    return;
+								    }
 							        finally
 							        {
 							            if (t != null) t.Dispose();
