@@ -436,6 +436,8 @@ namespace MeldaRel.GTNetworking
             this.closeCalledInsideReceive = false;
 			bool next = true;
 
+			try
+			{
 			while ( next )
 			{
 				next = false;
@@ -783,8 +785,13 @@ namespace MeldaRel.GTNetworking
 					}
 				}
 			}
+			}
+			finally
+			{
+				// Also on the returns after an error, so that a later Close( true ) waits.
+				this.insideReceive = false;
+			}
 
-            this.insideReceive = false;
             if ( autoReceive || closeCalledInsideReceive )
             {
 			    try
