@@ -110,6 +110,38 @@ public class LinkRuleTests
 	}
 
 	[Fact]
+	public void ServerReopenedByItsRetryStaysServer()
+	{
+		string url = LinkTests.Url();
+		Connection server = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		Connection client = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		int closed = 0;
+		server.Closed += ( s, e ) =>
+		{
+			if ( 0 != closed++ ) return;
+			e.Retry = true;
+			e.RetryTimeout = 250;
+		};
+		try
+		{
+			server.Open( true );
+			server.Close( true );
+			LinkTests.WaitFor( () => ConnectionStatus.Opened == server.Status );
+			// Well past the retry interval, the server still listens and a client joins it.
+			Thread.Sleep( 1000 );
+			Assert.Equal( ConnectionType.Server, server.ConnectionType );
+			client.Open( true );
+			Assert.Equal( ConnectionType.Client, client.ConnectionType );
+			Assert.Equal( ConnectionStatus.Opened, client.Status );
+		}
+		finally
+		{
+			client.Close( true );
+			server.Close( true );
+		}
+	}
+
+	[Fact]
 	public void KeyChangesUnderTrafficKeepEveryMessage()
 	{
 		string url = LinkTests.Url();

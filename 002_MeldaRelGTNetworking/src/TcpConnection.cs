@@ -1092,7 +1092,7 @@ namespace MeldaRel.GTNetworking
 						wait = false;
 						this.retryCount = e.RetryCount;
 						this.retryInterval = e.RetryTimeout;
-						this.retryTimer = new Timer( new TimerCallback( this.retryTimer_Elapsed ), null, 0, this.retryInterval );
+						this.retryTimer = new Timer( new TimerCallback( this.retryTimer_Elapsed ), null, 0, 0 );
 					}
 					else
 					{
