@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using MeldaRel.GTNetworking;
@@ -133,6 +135,36 @@ public class LinkRuleTests
 			client.Open( true );
 			Assert.Equal( ConnectionType.Client, client.ConnectionType );
 			Assert.Equal( ConnectionStatus.Opened, client.Status );
+		}
+		finally
+		{
+			client.Close( true );
+			server.Close( true );
+		}
+	}
+
+	[Fact]
+	public void ServerGoesOnAcceptingAfterClientsThatReset()
+	{
+		string url = LinkTests.Url();
+		Connection server = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		Connection client = TcpConnection.CreateInstance( url, Guid.NewGuid() );
+		try
+		{
+			server.Open( true );
+			string password;
+			IPEndPoint ep = TcpConnection.ParseUrl( url, out password );
+			// Clients that connect and reset at once, as a killed program's do.
+			for ( int i = 0; i < 20; i++ )
+			{
+				using ( Socket s = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp ) )
+				{
+					s.LingerState = new LingerOption( true, 0 );
+					s.Connect( new IPEndPoint( IPAddress.Loopback, ep.Port ) );
+				}
+			}
+			client.Open( false );
+			LinkTests.WaitFor( () => ConnectionStatus.Opened == client.Status );
 		}
 		finally
 		{

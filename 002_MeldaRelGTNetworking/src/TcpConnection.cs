@@ -349,9 +349,10 @@ namespace MeldaRel.GTNetworking
 
 		private void socket_Accept( IAsyncResult ar )
 		{
+			TcpConnection that = null;
 			try
 			{
-				TcpConnection that = new TcpConnection( this, this.socket.EndAccept( ar ) );
+				that = new TcpConnection( this, this.socket.EndAccept( ar ) );
 
 				lock ( this.zombies.SyncRoot )
 				{
@@ -359,10 +360,19 @@ namespace MeldaRel.GTNetworking
 				}
 
 				that.Start();
+			}
+			catch ( Exception ex )
+			{
+				// A client that failed to start (it reset, say) is closed; the next one is still accepted.
+				if ( null != that ) that.HandleError( "A network transmission error occured.", ex );
+			}
+			try
+			{
 				this.socket.BeginAccept( this.acceptor, null );
 			}
 			catch ( Exception )
 			{
+				// The listening socket was closed.
 			}
 		}
 
