@@ -334,6 +334,8 @@ namespace MeldaRel.GTNetworking
                 }
                 catch ( SocketException )
                 {
+					// The port is taken: the socket made for the server is closed, and this end is a client.
+					if ( null != this.socket ) this.socket.Close();
                 }
 
                 ep = new IPEndPoint( IPAddress.Loopback, ep.Port );
