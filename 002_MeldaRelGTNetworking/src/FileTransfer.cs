@@ -234,7 +234,7 @@ public sealed class FileTransfer : IDictionaryStreamingDestination, ISerializabl
 				ReopenFileStream();
 				index = this.GetNextBlockIndex();
 			}
-			prevBlock = index - 1;
+			prevBlock = (-1 == index ? truesums.Length : index) - 1;
 			direction = FileTransferDirection.Download;
 			status = FileTransferStatus.Transferring;
 			ev.Reset();
@@ -450,7 +450,7 @@ public sealed class FileTransfer : IDictionaryStreamingDestination, ISerializabl
 			ReopenFileStream();
 		}
 		int index = this.GetNextBlockIndex();
-		prevBlock = index - 1;
+		prevBlock = (-1 == index ? truesums.Length : index) - 1;
 		status = FileTransferStatus.Transferring;
 		ev.Reset();
 
@@ -517,7 +517,7 @@ public sealed class FileTransfer : IDictionaryStreamingDestination, ISerializabl
 					}
 				}
 				int index = this.GetNextBlockIndex();
-				prevBlock = index - 1;
+				prevBlock = (-1 == index ? truesums.Length : index) - 1;
 				status = FileTransferStatus.Transferring;
 				ev.Reset();
 
