@@ -42,6 +42,7 @@ namespace MeldaRel.GTNetworking
 				// Recomputed after every dialog, so console logging is on only when the user has
 				// suppressed dialogs and left the log box checked.
 				logToConsole = (!showMoreMessages && msgbox.logToConsoleCheckBox.Checked);
+				msgbox.Dispose();
 			}
 
 			// if we need to log this to console error, do so now
