@@ -72,7 +72,7 @@ namespace MeldaRel.GTNetworking {
 			/// Restyles the item for the current status. Each branch sets colour, font and text
 			/// afresh, since a transfer can move between any of these states.
 			/// </summary>
-			private void ft_Update( object sender, EventArgs e ) {
+			internal void ft_Update( object sender, EventArgs e ) {
 				// A transfer reports on the thread that received its data; the item is changed
 				// on the list's own thread.
 				if ( lv.InvokeRequired ) {
@@ -109,7 +109,8 @@ namespace MeldaRel.GTNetworking {
 						break;
 					case FileTransferStatus.Transferring:
 						lvi.ForeColor = ( ft.Direction == FileTransferDirection.Upload ) ? Color.DarkGreen : Color.DarkBlue;
-						lvi.Font = new Font( lv.Font, FontStyle.Bold );
+						// Each Progress event lands here: a new font only when the style changes.
+						if ( FontStyle.Bold != lvi.Font.Style ) lvi.Font = new Font( lv.Font, FontStyle.Bold );
 						// The {4} slot holds "uploading" or "downloading", e.g. "a.txt (uploading
 						// 25% : 512 of 2048 bytes)".
 						lvi.Text =
@@ -464,9 +465,12 @@ namespace MeldaRel.GTNetworking {
 		}
 
 		private void RemoveFileTransfer( FileTransfer ft, string path ) {
-			// The lookup is by path alone. An unknown path is ignored.
+			// The lookup is by path alone. An unknown path is ignored. The transfer no longer
+			// updates the item once it leaves the list.
 			ListViewItemData lvid = this.transfers[path] as ListViewItemData;
 			if ( null != lvid ) {
+				lvid.FileTransfer.Progress -= new EventHandler( lvid.ft_Update );
+				lvid.FileTransfer.StatusChanged -= new EventHandler( lvid.ft_Update );
 				this.listView1.Items.Remove( lvid.ListViewItem );
 				this.transfers.Remove( lvid.Path );
 			}
