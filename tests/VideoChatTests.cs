@@ -177,6 +177,16 @@ public class VideoChatTests : IDisposable
 	}
 
 	[Fact]
+	public void BoardAttachedAfterTheStartDrivesPresence()
+	{
+		Start();
+		// An auto-attaching kit may attach once the form is up.
+		Environment.SetEnvironmentVariable( "SHAREDPHIDGETS_ATTACHED", "1" );
+		OnUi( () => Field<InterfaceKit>( "interfaceKit1" ).RaiseSensorChange( 0, 50 ) );
+		WaitHeard( "/ServerIsHere=True" );
+	}
+
+	[Fact]
 	public void ClosingPublishesNotCapturing()
 	{
 		// The home end is the server here, so that the school leaves first.

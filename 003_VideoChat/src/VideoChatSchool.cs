@@ -207,8 +207,8 @@ namespace VideoChat
 
 			SD.Open();
 
-			// The sensor handler is hooked only if the kit is already attached at this point.
-			if((interfaceKit1!=null)&&(interfaceKit1.Attached))
+			// Hooked whether or not the kit is attached yet: an auto-attaching kit may attach later.
+			if(interfaceKit1!=null)
 				interfaceKit1.SensorChange += new MeldaRel.SharedPhidgets.IndexSensorChangeEventHandler(interfaceKit1_SensorChange);
 
 			//Camera awareness polling
