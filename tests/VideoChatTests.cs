@@ -23,7 +23,7 @@ public class VideoChatTests : IDisposable
 	void Start( bool attached = false, bool homeFirst = false )
 	{
 		Environment.SetEnvironmentVariable( "SHAREDPHIDGETS_ATTACHED", attached ? "1" : null );
-		if ( homeFirst ) OpenHome();
+		if ( homeFirst && null == home ) OpenHome();
 		ManualResetEvent shown = new ManualResetEvent( false );
 		ui = new Thread( () =>
 		{
@@ -184,6 +184,19 @@ public class VideoChatTests : IDisposable
 		Environment.SetEnvironmentVariable( "SHAREDPHIDGETS_ATTACHED", "1" );
 		OnUi( () => Field<InterfaceKit>( "interfaceKit1" ).RaiseSensorChange( 0, 50 ) );
 		WaitHeard( "/ServerIsHere=True" );
+	}
+
+	[Fact]
+	public void OtherStationsFlagsFromBeforeTheSchoolJoinedStay()
+	{
+		OpenHome();
+		home["/ClientIsHere"] = true;
+		home["/ClientCameraCapturing"] = true;
+		Start( homeFirst: true );
+		OnUi( () => Field<RadioButton>( "hereRadiobutton" ).Checked = true );
+		LinkTests.WaitFor( () => Field<bool>( "twoWayTransmitting" ) );
+		Assert.Equal( true, home["/ClientIsHere"] );
+		Assert.Equal( true, home["/ClientCameraCapturing"] );
 	}
 
 	[Fact]

@@ -274,7 +274,8 @@ namespace VideoChat
 			cameraCapturingSubscription.Dictionary = SD;
 			if(SD.ConnectionType==ConnectionType.ClientServer){
 				cameraCapturingSubscription.Pattern = "/ClientCameraCapturing";
-				SD["/ClientCameraCapturing"] = false;
+				// The other end's flag is seeded only where it has not written it yet.
+				if(!SD.Contains("/ClientCameraCapturing")) SD["/ClientCameraCapturing"] = false;
 				SD["/ServerCameraCapturing"] = false;
 			}
 			cameraCapturingSubscription.Notified += new SubscriptionEventHandler(cameraCapturingSubscription_Notified);
@@ -284,8 +285,8 @@ namespace VideoChat
 			else SD["/ServerCameraCapturing"] = false;
 			
 			// Both presence flags start false, so checkPresence reads a value even before the
-			// other end has written.
-			SD["/ClientIsHere"] = false;
+			// other end has written; what the other end has already written stays.
+			if(!SD.Contains("/ClientIsHere")) SD["/ClientIsHere"] = false;
 			SD["/ServerIsHere"] = false;
 
 			SD["/ClientImage.unreliable"] = true;
