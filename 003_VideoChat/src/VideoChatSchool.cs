@@ -301,6 +301,7 @@ namespace VideoChat
 		/// </summary>
 		void SD_Closed(object sender, EventArgs args) {
 			// Turns the light off so it does not stay lit or keep blinking with no link.
+			blinkingRecordState = false;
 			if(interfaceKit1!=null&&interfaceKit1.Attached)
 				interfaceKit1.Outputs[2].State = false;
 		}
