@@ -592,9 +592,9 @@ namespace VideoChat
 					cameraCapturing=false;
 					//it is valid to automatically mark they've left if you use the camera control buttons
 					if(hereRadiobutton.Checked) setPresence(true); else setPresence(false);
-					// Loaded from the working directory. Image.FromFile throws if the file is
-					// missing, which aborts the rest of this method.
-					System.Drawing.Image im = System.Drawing.Image.FromFile("stopped.jpg");
+					// Loaded from the working directory, through memory so that the file is not held
+					// open. Reading throws if the file is missing, which aborts the rest of this method.
+					System.Drawing.Image im = System.Drawing.Image.FromStream(new System.IO.MemoryStream(System.IO.File.ReadAllBytes("stopped.jpg")));
 					RecievedImageToControl(actualDisplay,im);
 					if(SD.Status == ConnectionStatus.Opened){
 						if(SD.ConnectionType==ConnectionType.ClientServer){
