@@ -221,7 +221,7 @@ namespace MeldaRel.GTNetworking
 			this.gotsymkey = false;
 			this.gotasymkey = false;
 			this.gotversionstring = false;
-			this.gotpasword = false;
+			this.gotpassword = false;
 			this.gotchallenge = false;
 
 			this.challenge = new byte[ PASSWORD_CHALLENGE_LENGTH ];
@@ -299,7 +299,7 @@ namespace MeldaRel.GTNetworking
             bool tryLocal = ( ep.Address.ToString() == Connection.LocalHost.ToString() );
 
             Monitor.Enter( this.SyncRoot );
-            bool locked = false;
+            bool exited = false;
 
 			this.SetConnectionType( ConnectionType.None );
 
@@ -326,7 +326,7 @@ namespace MeldaRel.GTNetworking
 					this.SetStatus( ConnectionStatus.Opened );
 
 					Monitor.Exit( this.SyncRoot );
-					locked = true;
+					exited = true;
 
 					this.OnOpened( EventArgs.Empty );
 	                this.openedClosed.Set();
@@ -346,7 +346,7 @@ namespace MeldaRel.GTNetworking
 			this.socket.SetSocketOption( SocketOptionLevel.Tcp, SocketOptionName.Debug, 1 );
 		    this.socket.BeginConnect( ep, this.connector, null );
 
-			if ( ! locked ) Monitor.Exit( this.SyncRoot );
+			if ( ! exited ) Monitor.Exit( this.SyncRoot );
         }
 
 		private void socket_Accept( IAsyncResult ar )
@@ -380,8 +380,6 @@ namespace MeldaRel.GTNetworking
 
 		private void socket_Connect( IAsyncResult ar )
 		{
-            Exception ex;
-
 			try
 			{
 				this.socket.EndConnect( ar );
@@ -392,9 +390,8 @@ namespace MeldaRel.GTNetworking
 			    }
 				this.retryCount = 0;
 			}
-			catch ( Exception ex2 )
+			catch ( Exception ex )
 			{
-				ex = ex2;
 				this.HandleError( "The network connection could not be opened.", ex );
 				return;
 			}
@@ -404,9 +401,8 @@ namespace MeldaRel.GTNetworking
 				this.InitializeSession();
 				this.socket.BeginReceive( this.inbuf, this.inofs, this.inlen, SocketFlags.None, this.receiver, null );
 			}
-			catch( Exception ex3 )
+			catch( Exception ex )
 			{
-				ex = ex3;
 				this.HandleError( "A network transmission error occured.", ex );
 			}
 		}
@@ -417,30 +413,27 @@ namespace MeldaRel.GTNetworking
 		{
 			if ( null == this.socket ) return;
 
-			int o = 0;
-
-			Exception ex;
+			int received = 0;
 
 			try
 			{
-				o = this.socket.EndReceive( ar );
+				received = this.socket.EndReceive( ar );
 			}
-			catch( Exception ex2 )
+			catch( Exception ex )
 			{
-				ex = ex2;
 				this.HandleError( "A network transmission error occured.", ex );
 				return;
 			}
 
-			if ( 0 == o )
+			if ( 0 == received )
 			{
 				this.HandleError( "The network connection was closed gracefully.", null );
 				return;
 			}
 			else
 			{
-				this.inlen -= o;
-				this.inofs += o;
+				this.inlen -= received;
+				this.inofs += received;
 			}
 
             bool autoReceive = true;
@@ -463,9 +456,9 @@ namespace MeldaRel.GTNetworking
 						ICryptoTransform t;
 						byte[] unpacked;
                         bool firstKey;
-                        int res, test, num;
+                        int res, i, answer;
                         DESCryptoServiceProvider swap;
-                        string stringtest;
+                        string typeName;
 
 						// Parse inbound data
 						switch ( this.intype )
@@ -536,9 +529,9 @@ namespace MeldaRel.GTNetworking
 										    this.OnReceived( new ConnectionReceivedEventArgs( this.remoteId, unpacked, 0, unpacked.Length, true ) );
 									    }
 								    }
-								    catch ( CryptographicException ex3 )
+								    catch ( CryptographicException ex )
 								    {
-									    this.HandleError( "A message could not be decrypted.", ex3 );
+									    this.HandleError( "A message could not be decrypted.", ex );
 									    return;
 								    }
 							        finally
@@ -553,7 +546,7 @@ namespace MeldaRel.GTNetworking
 								break;
 
 							case WireProtocolMessageType.SymIvXchg:
-								if ( ! this.gotpasword )
+								if ( ! this.gotpassword )
 								{
 									this.HandleError( "Protocol violation.", new ProtocolViolationException( "Symmetric key exchange attempted before asymmetric key exchange complete." ) );
 									return;
@@ -562,7 +555,7 @@ namespace MeldaRel.GTNetworking
 								break;
 
 							case WireProtocolMessageType.SymKeyXchg:
-								if ( ! this.gotpasword )
+								if ( ! this.gotpassword )
 								{
 									this.HandleError( "Protocol violation.", new ProtocolViolationException( "Symmetric key exchange attempted before asymmetric key exchange complete." ) );
 									return;
@@ -647,9 +640,9 @@ namespace MeldaRel.GTNetworking
 								res = TcpConnection.HashString( this.password );
 								buf = new byte[ PASSWORD_CHALLENGE_LENGTH ];
                                 TcpConnection.GetRandomBytes( res, buf );
-								for ( test = 0; test < PASSWORD_CHALLENGE_LENGTH; test++ )
+								for ( i = 0; i < PASSWORD_CHALLENGE_LENGTH; i++ )
 								{
-									res += ( buf[ test ] ^ inbuf[ test ] ) << ( 8 * ( test & 3 ) );
+									res += ( buf[ i ] ^ inbuf[ i ] ) << ( 8 * ( i & 3 ) );
 								}
                                 buf = BitConverter.GetBytes( res );
 								this.Send( buf, 0, 4, WireProtocolMessageType.PasswordResponse );
@@ -662,7 +655,7 @@ namespace MeldaRel.GTNetworking
 									return;
 								}
 
-								if ( this.gotpasword )
+								if ( this.gotpassword )
 								{
 									this.HandleError( "Protocol violation.", new ProtocolViolationException ("Password response already received.") );
 									return;
@@ -677,19 +670,19 @@ namespace MeldaRel.GTNetworking
 								res = TcpConnection.HashString( this.password );
 								buf = new byte[ PASSWORD_CHALLENGE_LENGTH ];
 								TcpConnection.GetRandomBytes( res, buf );
-                                for ( test = 0; test < PASSWORD_CHALLENGE_LENGTH; test++ )
+                                for ( i = 0; i < PASSWORD_CHALLENGE_LENGTH; i++ )
 								{
-									res += ( buf[ test ] ^ this.challenge[ test ] ) << ( 8 * ( test & 3 ) );
+									res += ( buf[ i ] ^ this.challenge[ i ] ) << ( 8 * ( i & 3 ) );
 								}
 		
-								num = BitConverter.ToInt32( inbuf, 0 );
-								if ( num != res )
+								answer = BitConverter.ToInt32( inbuf, 0 );
+								if ( answer != res )
 								{
 									this.HandleError( "Invalid password.", new SecurityException ("Invalid password.") );
 									return;
 								}
 
-								this.gotpasword = true;
+								this.gotpassword = true;
 								buf = this.rsaout.Encrypt( this.desin.IV, false );
 		
 								this.Send( buf, 0, buf.Length, WireProtocolMessageType.SymIvXchg );
@@ -717,7 +710,7 @@ namespace MeldaRel.GTNetworking
 								break;
 
 							case WireProtocolMessageType.SymKeyXchgAck:
-								if ( ! this.gotpasword )
+								if ( ! this.gotpassword )
 								{
 									this.HandleError( "Protocol violation.", new ProtocolViolationException( "Symmetric key exchange acknowledged before asymmetric key exchange complete." ) );
 									return;
@@ -748,10 +741,10 @@ namespace MeldaRel.GTNetworking
 								this.remoteId = new Guid( buf );
                                 this.InnerSubconnectionList.Add( this.remoteId );
 		
-								stringtest = Encoding.UTF8.GetString( inbuf, PASSWORD_CHALLENGE_LENGTH, this.msglen - PASSWORD_CHALLENGE_LENGTH );
-								if ( this.GetType().AssemblyQualifiedName != stringtest )
+								typeName = Encoding.UTF8.GetString( inbuf, PASSWORD_CHALLENGE_LENGTH, this.msglen - PASSWORD_CHALLENGE_LENGTH );
+								if ( this.GetType().AssemblyQualifiedName != typeName )
 								{
-									this.HandleError( "The computer on the other end of the connection is expecting a different wire protocol: " + stringtest, new ArgumentException( "Wrong protocol version." ) );
+									this.HandleError( "The computer on the other end of the connection is expecting a different wire protocol: " + typeName, new ArgumentException( "Wrong protocol version." ) );
 									return;
 								}
 
@@ -810,9 +803,8 @@ namespace MeldaRel.GTNetworking
 			    {
 				    this.socket.BeginReceive( this.inbuf, this.inofs, this.inlen, SocketFlags.None, this.receiver, null );
 			    }
-			    catch( Exception ex2 )
+			    catch( Exception ex )
 			    {
-				    ex = ex2;
 				    this.HandleError( "A network transmission error occured.", ex );
 			    }
             }
@@ -963,7 +955,7 @@ namespace MeldaRel.GTNetworking
 
 				// Clean up
 				DisconnectedEventArgs e = new DisconnectedEventArgs( message, innerException, ConnectionStatus.Closing == this.Status );
-				e.RetryCount = 3;
+				e.RetryCount = RETRY_REPEAT_COUNT;
 				e.RetryTimeout = RETRY_TIMER_DELAY;
 				this.SetStatus( ConnectionStatus.Closed );
 				e.Retry = false;
@@ -1015,7 +1007,7 @@ namespace MeldaRel.GTNetworking
 
 		public override void Close(bool wait)
 		{
-            bool locked = false;
+            bool exited = false;
 			Monitor.Enter( this.SyncRoot );
 			try
 			{
@@ -1034,7 +1026,7 @@ namespace MeldaRel.GTNetworking
                 {
 					this.SetStatus( ConnectionStatus.Closing );
 					Monitor.Exit( this.SyncRoot );
-                    locked = true;
+                    exited = true;
 
                     if ( null != this.server )
                     {
@@ -1087,10 +1079,10 @@ namespace MeldaRel.GTNetworking
 
 					this.SetStatus( ConnectionStatus.Closed );
 					Monitor.Exit( this.SyncRoot );
-                    locked = true;
+                    exited = true;
 
 					DisconnectedEventArgs e = new DisconnectedEventArgs( "The server connection was closed after all downlink connections were closed gracefully.", null, true );
-					e.RetryCount = 3;
+					e.RetryCount = RETRY_REPEAT_COUNT;
 					e.RetryTimeout = RETRY_TIMER_DELAY;
 
 					this.OnClosed( e );
@@ -1115,7 +1107,7 @@ namespace MeldaRel.GTNetworking
 			}
 			finally
 			{
-                if ( ! locked ) Monitor.Exit( this.SyncRoot );
+                if ( ! exited ) Monitor.Exit( this.SyncRoot );
 			}
 
             // If closing was called from beneath one of the BeginReceive callbacks
@@ -1303,7 +1295,7 @@ namespace MeldaRel.GTNetworking
 		private bool gotasymkey;
 		private bool gotsymkey;
 		private bool gotversionstring;
-		private bool gotpasword;
+		private bool gotpassword;
 		private bool gotchallenge;
 		private byte[] challenge;
         private bool inmode;
