@@ -234,9 +234,9 @@ namespace MeldaRel.GTNetworking
 			byte[] typename = Encoding.UTF8.GetBytes( this.GetType().AssemblyQualifiedName );
 
 			// Create build version string from my Guid + class name.
-			byte[] packet = new byte[ PASSWORD_CHALLENGE_LENGTH + typename.Length ];
-			Array.Copy( id, 0, packet, 0, PASSWORD_CHALLENGE_LENGTH );
-			Array.Copy( typename, 0, packet, PASSWORD_CHALLENGE_LENGTH, typename.Length );
+			byte[] packet = new byte[ id.Length + typename.Length ];
+			Array.Copy( id, 0, packet, 0, id.Length );
+			Array.Copy( typename, 0, packet, id.Length, typename.Length );
 
 			// Send my build version string.
 			this.Send( packet, 0, Math.Min( 255, packet.Length ), WireProtocolMessageType.VersionString );
@@ -466,8 +466,8 @@ namespace MeldaRel.GTNetworking
 							case WireProtocolMessageType.ClientConnected:
 								if ( ConnectionStatus.Opened == Status )
 								{
-									buf = new byte[ PASSWORD_CHALLENGE_LENGTH ];
-									Array.Copy( inbuf, 0, buf, 0, PASSWORD_CHALLENGE_LENGTH );
+									buf = new byte[ 16 ];
+									Array.Copy( inbuf, 0, buf, 0, 16 );
 
 									id = new Guid( buf );
 
@@ -482,8 +482,8 @@ namespace MeldaRel.GTNetworking
 							case WireProtocolMessageType.ClientDisconnected:
 								if ( ConnectionStatus.Opened == Status )
 								{
-									buf = new byte[ PASSWORD_CHALLENGE_LENGTH ];
-									Array.Copy( this.inbuf, 0, buf, 0, PASSWORD_CHALLENGE_LENGTH );
+									buf = new byte[ 16 ];
+									Array.Copy( this.inbuf, 0, buf, 0, 16 );
 									id = new Guid( buf );
 
 									this.OnDisconnected( new SubconnectionEventArgs( id ) );
@@ -730,18 +730,18 @@ namespace MeldaRel.GTNetworking
 									return;
 								}
 
-								if ( PASSWORD_CHALLENGE_LENGTH > this.msglen )
+								if ( 16 > this.msglen )
 								{
 									this.HandleError( "Protocol violation.", new ProtocolViolationException ("Version string shorter than its id.") );
 									return;
 								}
 
-								buf = new byte[ PASSWORD_CHALLENGE_LENGTH ];
-                                Array.Copy( inbuf, 0, buf, 0, PASSWORD_CHALLENGE_LENGTH );
+								buf = new byte[ 16 ];
+                                Array.Copy( inbuf, 0, buf, 0, 16 );
 								this.remoteId = new Guid( buf );
                                 this.InnerSubconnectionList.Add( this.remoteId );
 		
-								typeName = Encoding.UTF8.GetString( inbuf, PASSWORD_CHALLENGE_LENGTH, this.msglen - PASSWORD_CHALLENGE_LENGTH );
+								typeName = Encoding.UTF8.GetString( inbuf, 16, this.msglen - 16 );
 								if ( this.GetType().AssemblyQualifiedName != typeName )
 								{
 									this.HandleError( "The computer on the other end of the connection is expecting a different wire protocol: " + typeName, new ArgumentException( "Wrong protocol version." ) );
@@ -1152,7 +1152,7 @@ namespace MeldaRel.GTNetworking
                 ConnectionType.Client == this.ConnectionType &&
                 ConnectionStatus.Opened == this.Status )
             {
-                this.Send( subconnection.ToByteArray(), 0, PASSWORD_CHALLENGE_LENGTH, WireProtocolMessageType.ClientConnected );
+                this.Send( subconnection.ToByteArray(), 0, 16, WireProtocolMessageType.ClientConnected );
             }
 
             ICollection clone;
@@ -1182,7 +1182,7 @@ namespace MeldaRel.GTNetworking
                 ConnectionType.Client == this.ConnectionType &&
                 ConnectionStatus.Opened == this.Status )
             {
-                this.Send( subconnection.ToByteArray(), 0, PASSWORD_CHALLENGE_LENGTH, WireProtocolMessageType.ClientDisconnected );
+                this.Send( subconnection.ToByteArray(), 0, 16, WireProtocolMessageType.ClientDisconnected );
             }
 
             ICollection clone;
