@@ -19,7 +19,6 @@ namespace MeldaRel.GTNetworking
 		static CRC()
 		{
 			table = new uint[256];
-			const uint poly = 0xedb88320;
 			uint temp;
 			for (int i = 0; i <= 255; i ++) 
 			{
@@ -28,7 +27,7 @@ namespace MeldaRel.GTNetworking
 				{
 					if ((temp & 1) != 0)
 					{
-						temp = ((temp >> 1) ^ poly);
+						temp = ((temp >> 1) ^ Polynomial);
 					} 
 					else 
 					{
@@ -86,7 +85,7 @@ namespace MeldaRel.GTNetworking
 				if (null != progress)
 				{
 					// show progress
-					progress.Progress = (decimal) i / (decimal) num_calcs;
+					progress.Progress = (decimal) i / num_calcs;
 				}
 			}
 			if (null != progress)

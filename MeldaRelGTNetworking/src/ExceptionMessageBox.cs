@@ -137,7 +137,7 @@ namespace MeldaRel.GTNetworking
 		/// </summary>
 		private void InitializeComponent()
 		{
-			System.Resources.ResourceManager m_resources = new System.Resources.ResourceManager(typeof(ExceptionMessageBox));
+			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(ExceptionMessageBox));
 			this.pictureBox1 = new System.Windows.Forms.PictureBox();
 			this.stackTraceTextBox = new System.Windows.Forms.TextBox();
 			this.messageHeaderLabel = new System.Windows.Forms.Label();
@@ -150,7 +150,7 @@ namespace MeldaRel.GTNetworking
 			// 
 			// pictureBox1
 			// 
-			this.pictureBox1.Image = ((System.Drawing.Image)(m_resources.GetObject("pictureBox1.Image")));
+			this.pictureBox1.Image = ((System.Drawing.Image)(resources.GetObject("pictureBox1.Image")));
 			this.pictureBox1.Location = new System.Drawing.Point(16, 16);
 			this.pictureBox1.Name = "pictureBox1";
 			this.pictureBox1.Size = new System.Drawing.Size(46, 47);

@@ -1,7 +1,5 @@
 using System;
 using System.Collections;
-using Microsoft.Win32.SafeHandles;
-using System.Runtime.InteropServices;
 
 namespace MeldaRel.GTNetworking {
 public class GuidCollection : IList, ICloneable {

@@ -254,7 +254,7 @@ namespace MeldaRel.GTNetworking
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return ((IEnumerable)items).GetEnumerator();
+            return items.GetEnumerator();
         }
 
         #endregion
