@@ -424,7 +424,7 @@ namespace VideoChat
 		/// "none" publishes the not-capturing state, so it has to run before the dictionary is
 		/// closed.
 		/// </summary>
-		private void Form1_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e) {
+		private void VideoChatSchool_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e) {
 			wc.Stop();
 			setRecordingStateLights("none");
 			if(SD.Status == ConnectionStatus.Opened){
@@ -489,7 +489,7 @@ namespace VideoChat
 			}else if(e.Index == 1) {//prox sensor
 				//world of dumb if's. May need to change if prox sensor
 				//is in a mount                                    
-				if((e.Value >= SNAP_INTERVAL) && (e.Value <= 250)){
+				if((e.Value >= 200) && (e.Value <= 250)){
 					//snapped!   
 					proxCount ++;
 					if(proxCount >= PROXIMITY_MIN_TIMES){
@@ -910,7 +910,7 @@ namespace VideoChat
             this.Controls.Add(this.videoDisplay);
             this.Name = "VideoChatSchool";
             this.Text = "Twinned Media Viewer: SCHOOL";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.VideoChatSchool_FormClosing);
             this.cameraControlGroupBox.ResumeLayout(false);
             this.cameraControlGroupBox.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.mirrorDisplay)).EndInit();
