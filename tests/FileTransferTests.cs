@@ -115,6 +115,34 @@ public class FileTransferTests : IDisposable
 	}
 
 	[Fact]
+	public void DownloadIsCancelledWhenTheServerGoesMidway()
+	{
+		MakeFile( "mid.bin", 200000 );
+		FileTransfer up = new FileTransfer( Path.Combine( dir, "mid.bin" ) );
+		// After the first block the server holds the station up with a slow subscriber, sends the
+		// next block and goes: the station's answer to that block fails inside the call that
+		// handles it.
+		ManualResetEvent gone = new ManualResetEvent( false );
+		int blocks = 0;
+		up.Progress += ( s, e ) =>
+		{
+			if ( 1 == ++blocks ) server["/hold"] = true;
+			else if ( 2 == blocks ) { server.Close(); gone.Set(); }
+		};
+		Subscription hold = new Subscription();
+		hold.Pattern = "/hold";
+		hold.Notified += ( s, e ) => gone.WaitOne( 10000 );
+		hold.Dictionary = b;
+		server["/mid.bin"] = up;
+		LinkTests.WaitFor( () => b.Contains( "/mid.bin" ) );
+		FileTransfer down = (FileTransfer) b["/mid.bin"];
+		down.SaveAs( Path.Combine( dir, "copy.bin" ) );
+		// Set once the station has heard that the download is cancelled.
+		Assert.True( down.StatusWaitHandle.WaitOne( 10000 ) );
+		Assert.Equal( FileTransferStatus.Cancelled, down.Status );
+	}
+
+	[Fact]
 	public void ControlDeleteRemovesTheEntryEverywhere()
 	{
 		MakeFile( "del.bin", 10 );

@@ -231,7 +231,11 @@ namespace MeldaRel.GTNetworking
 
 		private void connection_Closed( object sender, DisconnectedEventArgs e )
 		{
-			foreach ( DictionaryEntry entry in this.Entries() ) this.SetSource( entry.Value, null );
+			// Closed from inside a call into a value, as when its send fails, the values lose
+			// their sources once that call has returned.
+			SourcesDropped dropped = new SourcesDropped( this );
+			if ( 0 < delivering ) lock ( this.notifications.SyncRoot ) this.notifications.Add( dropped );
+			else dropped.Invoke();
 			if ( null != this.Closed ) this.Closed( this, e );
 			this.synced.Set();
 		}
@@ -308,6 +312,21 @@ namespace MeldaRel.GTNetworking
 			public bool IsServer
 			{
 				get { return ConnectionType.Server == this.dictionary.connection.ConnectionType; }
+			}
+		}
+
+		private sealed class SourcesDropped : IDictionaryStreamingNotification
+		{
+			private SharedDictionary dictionary;
+
+			public SourcesDropped( SharedDictionary dictionary )
+			{
+				this.dictionary = dictionary;
+			}
+
+			public void Invoke()
+			{
+				foreach ( DictionaryEntry entry in this.dictionary.Entries() ) this.dictionary.SetSource( entry.Value, null );
 			}
 		}
 
